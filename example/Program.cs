@@ -27,7 +27,7 @@ pawn.equipment.AddEquipment((ThingWithComps)ThingMaker.MakeThing(ThingDef.Named(
 pawn.equipment.Primary.HitPoints = 60;
 pawn.apparel.Wear((Apparel)ThingMaker.MakeThing(ThingDef.Named("Apparel_Shirt"), ThingDefOf.Cloth));
 pawn.apparel.WornApparel[0].HitPoints = 75;
-foreach (var (hediff, severity) in new[] { ("Cut", 12f), ("Flu", 0.5f), ("HiddenInfection", 0.3f), ("MissingBodyPart", 1f) })
+foreach (var (hediff, severity) in new[] { ("Cut", 12f), ("Flu", 0.5f), ("MissingBodyPart", 1f) })
     pawn.health.AddHediff(DefDatabase.Get<HediffDef>(hediff), severity);
 Spawn("Wall", 19, 22, "Steel", 150);
 Spawn("Fire", 20, 23);
@@ -76,7 +76,6 @@ var mote = map.AllThings.OfType<Mote_SweepingBeam>().Single();
 Console.WriteLine($"Spawned {beam.def.defName} at {beam.Position}, items left {ItemsLeft()}");
 
 int saveTick = args.Length > 3 ? int.Parse(args[3]) : -1;
-string last = null;
 while (beam.Spawned)
 {
     Find.TickManager.DoSingleTick();
@@ -91,8 +90,7 @@ while (beam.Spawned)
     var drawn = Graphics.Drawn;
     string line = $"tick {tick}: Position {beam.Position}, DrawPos {beam.DrawPos}; drew {drawn.Count}"
         + (drawn.Count == 0 ? "" : $" ({string.Join(", ", drawn.Select(d => d.material.name))}), glow at {drawn[0].matrix.position}, alpha {drawn[0].color.a:0.###}");
-    if (tick % 75 == 0 || tick == 1 || tick == 15 || tick == saveTick) { Console.WriteLine(line); line = null; }
-    last = line;
+    if (tick % 75 == 0 || tick == 1 || tick == 15 || tick == saveTick) Console.WriteLine(line);
     if (tick == saveTick)
     {
         string path = Path.Combine(Path.GetTempPath(), "SweepingBeam.sav");
@@ -104,7 +102,6 @@ while (beam.Spawned)
         Console.WriteLine($"tick {tick}: saved to {path} and loaded into a fresh game ({map.AllThings.Count} things)");
     }
 }
-if (last != null) Console.WriteLine(last);
 map.DrawFrame();
 Console.WriteLine($"tick {Find.TickManager.TicksGame}: beam gone {beam.Destroyed}, mote gone {mote.Destroyed}, drew {Graphics.Drawn.Count}, items left {ItemsLeft()}");
 PrintScene("After:");

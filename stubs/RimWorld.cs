@@ -35,7 +35,6 @@ namespace RimWorld
             health = new Pawn_HealthTracker { pawn = this };
         }
 
-        /// <summary>Takes the item off the pawn and puts it on a cell of the pawn's map.</summary>
         internal bool Drop<T>(List<T> carried, T item, out T dropped, IntVec3 pos) where T : Thing
         {
             dropped = carried.Remove(item) ? item : null;

@@ -30,7 +30,7 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
         public static Color cyan => new Color(0f, 1f, 1f);
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0}, {1}, {2}, {3})", r, g, b, a);
+        public override string ToString() => FormattableString.Invariant($"({r}, {g}, {b}, {a})");
     }
 
     public static class Mathf
@@ -65,12 +65,8 @@ namespace UnityEngine
             a.w * b.y - a.x * b.z + a.y * b.w + a.z * b.x,
             a.w * b.z + a.x * b.y - a.y * b.x + a.z * b.w,
             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-
-        /// <summary>The turn about the up axis, in degrees from 0 to 360.</summary>
-        public float YawDegrees => (float)((Math.Atan2(2.0 * (w * y + x * z), 1.0 - 2.0 * (x * x + y * y)) * 180.0 / Math.PI + 360.0) % 360.0);
     }
 
-    /// <summary>A translation, rotation and scale, kept as given.</summary>
     public struct Matrix4x4
     {
         public Vector3 position;
@@ -86,11 +82,7 @@ namespace UnityEngine
     public class Shader : Object { }
     public class Texture2D : Object { }
 
-    public class Material : Object
-    {
-        public Shader shader;
-        public int renderQueue;
-    }
+    public class Material : Object { }
 
     public class MaterialPropertyBlock
     {
@@ -109,7 +101,6 @@ namespace UnityEngine
             public Color color;
         }
 
-        /// <summary>What was drawn since the host last cleared it.</summary>
         public static readonly List<DrawCall> Drawn = new List<DrawCall>();
 
         /// <summary>The colour is read from property id 0, which the host's shaders use for colour.</summary>

@@ -35,14 +35,12 @@ namespace Verse
         public Vector3 ToVector3Shifted() => new Vector3(x + 0.5f, y, z + 0.5f);
         public bool InBounds(Map map) => x >= 0 && z >= 0 && x < map.Size.x && z < map.Size.z;
         public IntVec3 ClampInsideMap(Map map) => new IntVec3(Math.Min(Math.Max(x, 0), map.Size.x - 1), y, Math.Min(Math.Max(z, 0), map.Size.z - 1));
-        /// <summary>The live list of the things on this cell, which must lie inside the map.</summary>
         public List<Thing> GetThingList(Map map) => map.thingGrid[x + z * map.Size.x];
         public override string ToString() => $"({x}, {y}, {z})";
     }
 
     public static class Vector3Utility
     {
-        /// <summary>Each coordinate is truncated towards zero.</summary>
         public static IntVec3 ToIntVec3(this Vector3 v) => new IntVec3((int)v.x, (int)v.y, (int)v.z);
         /// <summary>The flat unit vector at this many degrees clockwise from +z.</summary>
         public static Vector3 FromAngleFlat(float angle) => new Vector3((float)Math.Sin(angle * Math.PI / 180.0), 0f, (float)Math.Cos(angle * Math.PI / 180.0));
@@ -82,7 +80,6 @@ namespace Verse
     {
         public readonly IntVec3 Size;
         internal readonly List<Thing>[] thingGrid;
-        /// <summary>Every spawned thing, in the order it was spawned.</summary>
         public readonly List<Thing> AllThings = new List<Thing>();
 
         public Map(int sizeX, int sizeZ)
@@ -121,7 +118,6 @@ namespace Verse
     {
         public int TicksGame { get; internal set; }
 
-        /// <summary>Advances the game one tick and ticks every spawned thing.</summary>
         public void DoSingleTick()
         {
             TicksGame++;
@@ -310,7 +306,6 @@ namespace Verse
     {
         internal static int nextID;
 
-        /// <summary>Makes the def's thingClass, with full hit points and the comps that the def lists.</summary>
         public static Thing MakeThing(ThingDef def, ThingDef stuff = null)
         {
             Thing thing = (Thing)Activator.CreateInstance(def.thingClass);
@@ -344,7 +339,7 @@ namespace Verse
 
     public static class MaterialPool
     {
-        public static Material MatFrom(string texPath, Shader shader, int renderQueue) => new Material { name = texPath, shader = shader, renderQueue = renderQueue };
+        public static Material MatFrom(string texPath, Shader shader, int renderQueue) => new Material { name = texPath };
     }
 
     public static class ShaderDatabase { public static readonly Shader MoteGlow = new Shader { name = "MoteGlow" }; }
@@ -368,7 +363,6 @@ namespace Verse.Sound
     public class Sustainer
     {
         public SoundDef def;
-        public SoundInfo info;
         public int startTick, lastMaintainTick, endTick = -1;
         public bool Ended => endTick >= 0;
         public void Maintain() => lastMaintainTick = Find.TickManager.TicksGame;
@@ -379,7 +373,7 @@ namespace Verse.Sound
     {
         public static Sustainer TrySpawnSustainer(this SoundDef def, SoundInfo info)
         {
-            var sustainer = new Sustainer { def = def, info = info, startTick = Find.TickManager.TicksGame };
+            var sustainer = new Sustainer { def = def, startTick = Find.TickManager.TicksGame };
             Current.Game.sustainers.Add(sustainer);
             return sustainer;
         }
