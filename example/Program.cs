@@ -12,8 +12,7 @@ using Verse;
 string root = AppContext.BaseDirectory;
 while (!File.Exists(Path.Combine(root, "About", "About.xml"))) root = Path.GetDirectoryName(root);
 PlayDataLoader.LoadMod(typeof(Comp_SweepingBeam).Assembly, root);
-var game = new Game(new Map(60, 60));
-Map map = game.map;
+Map map = new Game(new Map(60, 60)).map;
 
 Thing Spawn(string def, int x, int z, string stuff = null, int hp = 0)
 {
@@ -41,9 +40,9 @@ Spawn("Blueprint_Wall", 30, 37, "Steel");
 void PrintScene(string title)
 {
     Console.WriteLine(title);
-    foreach (var many in map.AllThings.GroupBy(t => t.def).Where(g => g.Count() > 3))
-        Console.WriteLine($"  {many.Key.defName} x{many.Sum(t => t.stackCount)} on {many.Count()} cells");
-    foreach (Thing t in map.AllThings.Where(t => !(t is SweepingBeamBase || t is Mote) && map.AllThings.Count(o => o.def == t.def) <= 3))
+    var many = map.AllThings.GroupBy(t => t.def).Where(g => g.Count() > 3).ToList();
+    foreach (var g in many) Console.WriteLine($"  {g.Key.defName} x{g.Sum(t => t.stackCount)} on {g.Count()} cells");
+    foreach (Thing t in map.AllThings.Where(t => !(t is SweepingBeamBase || t is Mote) && !many.Any(g => g.Key == t.def)))
     {
         string line = $"  {t.def.defName}{(t.Stuff != null ? " of " + t.Stuff : "")} x{t.stackCount} at {t.Position}{(t.def.useHitPoints ? $" HP {t.HitPoints}/{t.MaxHitPoints}" : "")}";
         if (t is Pawn p)
@@ -95,8 +94,7 @@ while (beam.Spawned)
     {
         string path = Path.Combine(Path.GetTempPath(), "SweepingBeam.sav");
         Scribe.SaveGame(path);
-        game = Scribe.LoadGame(path);
-        map = game.map;
+        map = Scribe.LoadGame(path).map;
         beam = map.AllThings.OfType<SweepingBeamBase>().Single();
         mote = map.AllThings.OfType<Mote_SweepingBeam>().Single();
         Console.WriteLine($"tick {tick}: saved to {path} and loaded into a fresh game ({map.AllThings.Count} things)");

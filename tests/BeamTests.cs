@@ -122,7 +122,7 @@ public class BeamTests
     [InlineData(11.25f, 0.25f, false)] // fading out over 1 s
     [InlineData(11.5f, null, false)]   // alpha 0: nothing drawn
     [InlineData(5f, null, true)]       // the beam is gone: nothing drawn, and the mote removes itself
-    public void MoteAlphaFollowsTheDefsFadeTimesWhileTheBeamLives(float age, float? alpha, bool beamGone)
+    public void MoteAlphaFollowsTheDefsFadeTimesAndNothingIsDrawnOnceTheBeamIsGone(float age, float? alpha, bool beamGone)
     {
         Fire("Beam", 3, 10, 10, 13, 14);
         var mote = map.AllThings.OfType<Mote_SweepingBeam>().Single();
