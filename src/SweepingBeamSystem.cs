@@ -291,6 +291,7 @@ namespace SweepingBeam
             base.ExposeData();
             Scribe_Values.Look(ref this.currentAge, "currentAge");
             Scribe_Values.Look(ref this.beamScale, "beamScale");
+            Scribe_Values.Look(ref this.beamWidth, "beamWidth", 8f);
             Scribe_References.Look(ref this.parentBeam, "parentBeam");
         }
     }
@@ -504,7 +505,7 @@ namespace SweepingBeam
             Map map = this.Map;
             Vector3 currentBeamPos = this.DrawPos;
             IntVec3 center = currentBeamPos.ToIntVec3();
-
+            var restored = new HashSet<Thing>();
             foreach (IntVec3 cell in GenRadial.RadialCellsAround(center, BeamRadius, true))
             {
                 if (!cell.InBounds(map)) continue;
@@ -512,7 +513,7 @@ namespace SweepingBeam
                 for (int i = thingsInCell.Count - 1; i >= 0; i--)
                 {
                     Thing t = thingsInCell[i];
-                    if (t == this || t == this.visualMote || t.def.category == ThingCategory.Mote) continue;
+                    if (t == this || t == this.visualMote || t.def.category == ThingCategory.Mote || !restored.Add(t)) continue;
 
                     // 灭火与清理污物
                     if (t.def == ThingDefOf.Fire || t.def.category == ThingCategory.Filth)

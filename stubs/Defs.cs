@@ -119,7 +119,6 @@ namespace Verse
             }
         }
 
-        /// <summary>Reads a value as RimWorld's XML writes it; a class may be named by a Class attribute.</summary>
         internal static object Parse(Type type, XmlElement node)
         {
             string text = node.InnerText.Trim();

@@ -106,7 +106,6 @@ namespace RimWorld
 
     public class Hediff_Injury : Hediff
     {
-        /// <summary>Lowers the severity; a healed injury is removed.</summary>
         public void Heal(float amount)
         {
             severity -= amount;
@@ -130,7 +129,6 @@ namespace RimWorld
             startTick = Find.TickManager.TicksGame;
         }
 
-        /// <summary>The strike ends once duration ticks have passed since startTick.</summary>
         protected override void Tick()
         {
             if (Find.TickManager.TicksGame >= startTick + duration) Destroy();

@@ -215,6 +215,7 @@ public class BeamTests
     {
         Fire("Beam", 3, 10, 10, 13, 14);
         Tick(300);
+        map.AllThings.OfType<Mote_SweepingBeam>().Single().beamWidth = 4f;
         string path = Path.GetTempFileName();
         Scribe.SaveGame(path);
         Map loaded = Scribe.LoadGame(path).map;
@@ -222,6 +223,7 @@ public class BeamTests
         Tick(50);
         loaded.DrawFrame();
         Assert.Equal(beam.DrawPos.x, Graphics.Drawn[0].matrix.position.x);
+        Assert.Equal(4f, Graphics.Drawn[1].matrix.lossyScale.x);
         Assert.Equal(301, Current.Game.sustainers.Single().startTick);
         Tick(325);
         Assert.Equal(new IntVec3(37, 0, 46), beam.Position);
