@@ -35,7 +35,6 @@ namespace SweepingBeam
 
         private void StartDeploy()
         {
-            var localProps = this.Props;
             // The map is read when the command is clicked and reused after both clicks.
             Map map = this.parent.Map;
 
@@ -55,7 +54,7 @@ namespace SweepingBeam
                     // For example, a start of (10,0,10) and a click at (13,0,14) give the
                     // direction (0.6,0,0.8). With a range of 45 the end is about (37,0,46) before
                     // clamping.
-                    IntVec3 endCell = startCell + (dirVector * localProps.maxRange).ToIntVec3();
+                    IntVec3 endCell = startCell + (dirVector * Props.maxRange).ToIntVec3();
                     endCell = endCell.ClampInsideMap(map);
 
                     SpawnBeam(map, startCell, endCell);
@@ -75,26 +74,24 @@ namespace SweepingBeam
         /// </summary>
         private void SpawnBeam(Map map, IntVec3 start, IntVec3 end)
         {
-            var localProps = this.Props;
-
-            switch (localProps.beamType)
+            switch (Props.beamType)
             {
                 case BeamType.Damage:
                     SweepingBeam_Damage dmgBeam = (SweepingBeam_Damage)ThingMaker.MakeThing(ThingDef.Named("SweepingBeam_Damage"));
                     GenSpawn.Spawn(dmgBeam, start, map);
-                    dmgBeam.StartSweep(start, end, localProps.beamSpeed, localProps.beamColor, localProps.beamScale, localProps.beamWidth);
+                    dmgBeam.StartSweep(start, end, Props.beamSpeed, Props.beamColor, Props.beamScale, Props.beamWidth);
                     break;
                     
                 case BeamType.Recycle:
                     SweepingBeam_Recycle recBeam = (SweepingBeam_Recycle)ThingMaker.MakeThing(ThingDef.Named("SweepingBeam_Recycle"));
                     GenSpawn.Spawn(recBeam, start, map);
-                    recBeam.StartSweep(start, end, localProps.beamSpeed, localProps.beamColor, localProps.beamScale, localProps.beamWidth);
+                    recBeam.StartSweep(start, end, Props.beamSpeed, Props.beamColor, Props.beamScale, Props.beamWidth);
                     break;
                     
                 case BeamType.Restoration:
                     SweepingBeam_Restoration resBeam = (SweepingBeam_Restoration)ThingMaker.MakeThing(ThingDef.Named("SweepingBeam_Restoration"));
                     GenSpawn.Spawn(resBeam, start, map);
-                    resBeam.StartSweep(start, end, localProps.beamSpeed, localProps.beamColor, localProps.beamScale, localProps.beamWidth);
+                    resBeam.StartSweep(start, end, Props.beamSpeed, Props.beamColor, Props.beamScale, Props.beamWidth);
                     break;
             }
         }

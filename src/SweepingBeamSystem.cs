@@ -357,8 +357,7 @@ namespace SweepingBeam
         private void DoRecycleLogic()
         {
             Map map = this.Map;
-            Vector3 currentBeamPos = this.DrawPos;
-            IntVec3 center = currentBeamPos.ToIntVec3();
+            IntVec3 center = this.DrawPos.ToIntVec3();
 
             // With useCenter true, the centre cell is included in the 5.9-cell disc.
             foreach (IntVec3 cell in GenRadial.RadialCellsAround(center, RecycleRadius, true))
@@ -424,7 +423,6 @@ namespace SweepingBeam
         private void RecycleThing(Thing t, IntVec3 center)
         {
             if (t == null || t.Destroyed) return;
-            IntVec3 pos = t.Position;
             Map map = this.Map;
             // Resources are made before Destroy, while the thing's Position and Stuff can still be
             // read.
@@ -503,8 +501,7 @@ namespace SweepingBeam
         private void DoOptimizationLogic()
         {
             Map map = this.Map;
-            Vector3 currentBeamPos = this.DrawPos;
-            IntVec3 center = currentBeamPos.ToIntVec3();
+            IntVec3 center = this.DrawPos.ToIntVec3();
             var restored = new HashSet<Thing>();
             foreach (IntVec3 cell in GenRadial.RadialCellsAround(center, BeamRadius, true))
             {
